@@ -45,7 +45,6 @@ namespace ModelReplacement
             replacementModel = Object.Instantiate(prefab);
             if (viewState.localPlayer)
                 replacementViewModel = Object.Instantiate(prefab);
-            LateUpdate();
         }
 
         // The model and view model are kept at the player; a player who dies gets a dead body of the model.

@@ -55,6 +55,17 @@ namespace RickMortyMod.Tests
             entry.Value = value;
         }
 
+        // An item that the player holds at this holder, as the game gives one.
+        protected GrabbableObject Hold(Transform holder)
+        {
+            var item = new GameObject("item").AddComponent<GrabbableObject>();
+            item.itemProperties = new Item { itemName = "test item", positionOffset = new Vector3(0, 0.1f, 0.2f), rotationOffset = new Vector3(0, 90, 0) };
+            (item.parentObject, item.playerHeldBy, Player.currentlyHeldObjectServer) = (holder, Player, item);
+            return item;
+        }
+
+        protected static Vector3 AtHolder(GrabbableObject item, Transform holder) => holder.position + holder.rotation * item.itemProperties.positionOffset;
+
         protected static Transform Find(GameObject root, string name) =>
             root.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
