@@ -25,7 +25,7 @@ namespace MoreCompany.Cosmetics
     {
         public List<CosmeticInstance> spawnedCosmetics = new();
 
-        // Spawns a cosmetic (with a renderer below it) under this bone of the player, as MoreCompany does.
+        // Spawns a cosmetic (with a renderer below it) under the player part that holds this application, as MoreCompany does.
         public CosmeticInstance Spawn(string id, CosmeticType type)
         {
             var cosmetic = new GameObject(id).AddComponent<CosmeticInstance>();

@@ -87,7 +87,7 @@ namespace UnityEngine
         private bool active = true;
         public int layer;
 
-        public GameObject(string name = "New Game Object")
+        public GameObject(string name)
         {
             this.name = name;
             Add(new Transform());
