@@ -225,7 +225,7 @@ namespace RickMortyMod
             // VisibleLayer, and with no view state the layer is 0.
             bool local = vsm != null && vsm.localPlayer && vsm.GetViewState() != ViewState.ThirdPerson;
             int visibleLayer = vsm == null ? 0 : local ? vsm.ModelLayer : vsm.VisibleLayer;
-            bool syncOthers = MoreCompany.MainClass.cosmeticsSyncOther.Value;
+            bool shown = (vsm != null && vsm.localPlayer) || MoreCompany.MainClass.cosmeticsSyncOther.Value;
 
             foreach (var application in br.controller.GetComponentsInChildren<MoreCompany.Cosmetics.CosmeticApplication>(true))
                 foreach (var cosmetic in application.spawnedCosmetics)
@@ -264,10 +264,10 @@ namespace RickMortyMod
                     if (!baseScales.TryGetValue(id, out var baseScale))
                         baseScales[id] = baseScale = t.localScale;
 
-                    // Visibility follows MoreCompany's setting for syncing other players'
-                    // cosmetics.
-                    if (cosmetic.gameObject.activeSelf != syncOthers)
-                        cosmetic.gameObject.SetActive(syncOthers);
+                    // Other players' cosmetics follow MoreCompany's setting for syncing them; the
+                    // local player's own are always shown.
+                    if (cosmetic.gameObject.activeSelf != shown)
+                        cosmetic.gameObject.SetActive(shown);
 
                     // Match the whole subtree, or child renderers stay in the old layer.
                     if (cosmetic.gameObject.layer != visibleLayer)

@@ -1,3 +1,4 @@
+using GameNetcodeStuff;
 using ModelReplacement;
 using MoreCompany.Cosmetics;
 using UnityEngine;
@@ -67,9 +68,15 @@ namespace RickMortyMod.Tests
             Assert.False(chest.gameObject.activeSelf);
             Assert.True(hip.gameObject.activeSelf);
 
+            var other = PlayerControllerB.Spawn(local: false);
+            var otherHip = other.gameObject.AddComponent<CosmeticApplication>().Spawn("test.belt", CosmeticType.HIP);
+            ModelReplacementAPI.SetPlayerSuit(other, "Rick");
             Set(MoreCompany.MainClass.cosmeticsSyncOther, false);
             Engine.Run();
-            Assert.False(hip.gameObject.activeSelf);
+            Assert.True(hip.gameObject.activeSelf);
+            Assert.False(otherHip.gameObject.activeSelf);
+            Object.Destroy(other.gameObject);
+            Object.Destroy(otherHip.gameObject);
         }
 
         [Fact]
