@@ -1,5 +1,5 @@
-using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
@@ -201,8 +201,8 @@ namespace RickMortyMod
                 SkinnedMeshRenderer[] mr = body.replacementModel != null ? body.replacementModel.GetComponentsInChildren<SkinnedMeshRenderer>() : new SkinnedMeshRenderer[0];
                 if (mr.Length > 0)
                 {
-                    float lo = System.Linq.Enumerable.Min(mr, r => r.bounds.min.y) - feet;
-                    float hi = System.Linq.Enumerable.Max(mr, r => r.bounds.max.y) - feet;
+                    float lo = mr.Min(r => r.bounds.min.y) - feet;
+                    float hi = mr.Max(r => r.bounds.max.y) - feet;
                     Plugin.Log.LogInfo($"[SizeDiag] {body.replacementModel.name}: mesh from {lo:F3} to {hi:F3} m above the feet (height {hi - lo:F3}), eye {eye.position.y - feet:F3}, "
                         + $"root scale {body.replacementModel.transform.lossyScale.y:F4}, vanilla camera {cam - feet:F3} (player height ~ vanilla camera / 0.882)");
                 }
@@ -312,8 +312,8 @@ namespace RickMortyMod
                 if (armBones == null || armL == null || armR == null)
                 {
                     armBones = pc.thisPlayerModelArms != null ? pc.thisPlayerModelArms.bones : new Transform[0];
-                    armL = System.Linq.Enumerable.FirstOrDefault(armBones, t => t != null && t.name == "hand.L");
-                    armR = System.Linq.Enumerable.FirstOrDefault(armBones, t => t != null && t.name == "hand.R");
+                    armL = armBones.FirstOrDefault(t => t != null && t.name == "hand.L");
+                    armR = armBones.FirstOrDefault(t => t != null && t.name == "hand.R");
                 }
                 Animator an = vm.GetComponentInChildren<Animator>();
                 Transform lh = an != null && an.isHuman ? an.GetBoneTransform(HumanBodyBones.LeftHand) : null;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using ModelReplacement;
@@ -24,7 +25,7 @@ namespace RickMortyMod
         /// Holds only the renderers this class disabled, so renderers that were already off stay
         /// off after Restore.
         /// </summary>
-        private readonly System.Collections.Generic.List<Renderer> hidden = new System.Collections.Generic.List<Renderer>();
+        private readonly List<Renderer> hidden = new List<Renderer>();
 
         public HideVisor(BodyReplacementBase body) { this.body = body; }
 
