@@ -229,10 +229,10 @@ namespace RickMortyMod
                 // two never both carry the shift.
                 RestoreArms();
                 // Take back the last lift first if nothing else has moved the view model since.
-                Vector3 gp0 = g.position;
+                Vector3 cur = g.position;
                 // Works in world space, so the shift is added directly with no parent conversion.
-                Vector3 unlift0 = g == vm && gp0 == vmWritten ? gp0 - Vector3.up * vmShift : gp0;
-                g.position = unlift0 + Vector3.up * shift;
+                Vector3 unlifted = g == vm && cur == vmWritten ? cur - Vector3.up * vmShift : cur;
+                g.position = unlifted + Vector3.up * shift;
                 vm = g;
                 vmWritten = g.position;
                 vmShift = shift;
