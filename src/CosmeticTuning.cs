@@ -14,10 +14,9 @@ namespace RickMortyMod
     internal static class CosmeticTuning
     {
         /// <summary>
-        /// PlaceOne applies this after the anchor rotation. Diag.Report measures against the same
-        /// Euler(270, 0, 0), so change both together.
+        /// PlaceOne applies this after the anchor rotation, and Diag.Report measures against it.
         /// </summary>
-        private static readonly Quaternion BlenderToUnity = Quaternion.Euler(270, 0, 0);
+        internal static readonly Quaternion BlenderToUnity = Quaternion.Euler(270, 0, 0);
 
         // Slot key for face cosmetics. Head cosmetics recognised as face items are moved to this anchor.
         internal const int FaceKey = 100;
@@ -397,7 +396,7 @@ namespace RickMortyMod
                         $"{e.Anchor.position:F3} (off by {Vector3.Distance(e.T.position, e.Anchor.position):F3} m), API-only spot " +
                         $"{e.ApiPos:F3} (anchor moved it {Vector3.Distance(e.ApiPos, e.Anchor.position):F3} m); scale {e.T.lossyScale:F3} " +
                         $"= base {e.BaseScale:F3} x anchor local {e.Anchor.localScale:F3}; rot diff to anchor " +
-                        $"{Quaternion.Angle(e.T.rotation, e.Anchor.rotation * Quaternion.Euler(270, 0, 0)):F1} deg; " +
+                        $"{Quaternion.Angle(e.T.rotation, e.Anchor.rotation * CosmeticTuning.BlenderToUnity):F1} deg; " +
                         $"active={e.T.gameObject.activeInHierarchy} layer={e.T.gameObject.layer}");
                     tracked.Remove(kv.Key);
                     done.Add(kv.Key);
